@@ -1,0 +1,154 @@
+using System;
+using System.Web;
+using System.Web.UI;
+using System.Configuration;
+using System.IO;
+using FenbeRa;
+
+namespace reference_lss
+{
+    public partial class DoSign : System.Web.UI.Page
+    {
+
+        protected string user = null;
+        protected string password = null;
+        protected string signtext;
+        protected string logonto;
+        protected string challenge;
+        private string keypath;
+        private bool rememberme = false;
+
+        protected void Page_Load(object sender, EventArgs e)
+        {
+            String guid = (string)Session["guid"];
+
+            if (guid == null)
+            {
+                //Error no session timeout
+                Response.Redirect("Error.aspx?error=LSSERR001");
+                return;
+            }
+
+            // Hent værdier fra formular
+            user = Request["certifikat"];
+            password = Request["password"];
+            rememberme = ("on".Equals(Request["rememberme"]));
+
+            // Hent værdier fra session
+            logonto = (string)Session["logonto"];
+            signtext = (string)Session["base64Signtext"];
+            challenge = (string)Session["challenge"];
+            keypath = ConfigurationManager.AppSettings["keypath"];
+
+            SetUserCookie(rememberme ? Request["brugernavn"] : "");
+        }
+
+
+        protected void CheckBruteForce()
+        {
+
+            string errorcounter = (string)Session[user + "errorcount"];
+
+            if (string.IsNullOrEmpty(errorcounter))
+            {
+
+                Session[user + "errorcount"] = "1";
+
+            }
+            else
+            {
+
+                int tries = int.Parse(errorcounter);
+                tries++;
+                if (tries >= 5)
+                {
+                    //Error for låst og benyt NemID
+                    Response.Redirect("Error.aspx?error=LSSLCK001");
+                    return;
+                }
+
+                Session[user + "errorcount"] = tries.ToString(System.Globalization.CultureInfo.InvariantCulture);
+
+
+            }
+
+
+        }
+
+        protected void SetUserCookie(String username)
+        {
+            HttpCookie myCookie = new HttpCookie("LSS-username");
+            myCookie.Values.Add("username", username);
+            myCookie.Expires = DateTime.Now.AddYears(30);
+            Response.Cookies.Add(myCookie);
+        }
+
+        protected string GetSignedXml()
+        {
+
+            return FilPkcs12Sign();
+        }
+
+        // SIGN XML med Certifikat fra fil
+        private string FilPkcs12Sign()
+        {
+            
+            if (!IsPlainFileName(user))
+            {
+                Response.Redirect("Sign.aspx?error=true");
+                return "";
+            }
+
+            string privateKeyFilename = keypath + user + ".p12";
+            // Indlæs Privat Nøgle
+
+            if (!File.Exists(privateKeyFilename))
+            {
+                Response.Redirect("Sign.aspx?error=true");
+                return "";
+            }
+
+            System.IO.FileStream fs = File.OpenRead(privateKeyFilename);
+
+
+            Pkcs12CorrectFormat p12;
+
+            try
+            {
+
+                p12 = new Pkcs12CorrectFormat(fs, password);
+
+            }
+            catch (Exception)
+            {
+
+                p12 = null;
+            }
+
+
+            if (p12 == null)
+            {
+                CheckBruteForce();
+                Response.Redirect("Sign.aspx?error=true");
+                return "";
+            }
+
+            //User login rest error counter
+            Session[user + "errorcount"] = "";
+
+            NemIDSignatureText nemidSignatureText = new NemIDSignatureText(challenge, logonto, signtext);
+            nemidSignatureText.ComputeAndSetSignatureAndSetSigningCertificate(p12.BouncyCert.GetEncoded(), p12.BouncyKey);
+
+            Session["signparameters"] = "";
+            return nemidSignatureText.GetXmlStringBase64();
+        }
+
+        private static bool IsPlainFileName(string name)
+        {
+            return name == null || name.IndexOfAny(Path.GetInvalidFileNameChars()) < 0;
+        }
+    }
+
+    
+
+}

@@ -1,0 +1,7 @@
+namespace reference_lss
+{
+    public partial class Login
+    {
+        protected global::System.Web.UI.HtmlControls.HtmlForm loginform;
+    }
+}

@@ -1,0 +1,7 @@
+namespace reference_lss
+{
+    public partial class SignPdf
+    {
+        protected global::System.Web.UI.HtmlControls.HtmlForm form1;
+    }
+}

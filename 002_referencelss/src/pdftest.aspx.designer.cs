@@ -1,0 +1,7 @@
+namespace reference_lss
+{
+    public partial class pdftest
+    {
+        protected global::System.Web.UI.HtmlControls.HtmlForm form1;
+    }
+}
