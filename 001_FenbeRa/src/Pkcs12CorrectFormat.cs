@@ -107,7 +107,7 @@ namespace FenbeRa
             rsaKey.ImportParameters(rsaParams);
 
             /* Assign key to cert */
-            storeCert.PrivateKey = rsaKey;
+            storeCert = storeCert.CopyWithPrivateKey(rsaKey);
 
             /* Assign local variable */
             Pkcs12 = storeCert;

@@ -43,7 +43,7 @@ namespace reference_lss
         }
 
         protected string GetEmptyOption() {
-            return "<option value=\"\" style=\"color:red\">&lt;Ingen certifikater matcher brugernavnet&gt;</opion>";
+            return "<option value=\"\" style=\"color:red\">&lt;Ingen certifikater matcher brugernavnet&gt;</option>";
         }
 
         protected string GetCertificateOptions() {

@@ -161,7 +161,7 @@ namespace reference_lss
             X509Certificate2 certificate = new X509Certificate2(Convert.FromBase64String(base64EncodedSpCert));
             RSACryptoServiceProvider rsa = (RSACryptoServiceProvider)certificate.PublicKey.Key;
 
-            bool isCorrectSignature = rsa.VerifyHash(unsignedRaw, "SHA256", rawSPSignature);
+            bool isCorrectSignature = rsa.VerifyHash(unsignedRaw, CryptoConfig.MapNameToOID("SHA256"), rawSPSignature);
 
             return isCorrectSignature;
 
