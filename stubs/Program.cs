@@ -26,14 +26,13 @@ namespace Stubs
     {
         private readonly AsymmetricCipherKeyPair key = CertificateIssuer.NewKey();
         private readonly X509Certificate cert;
+        private readonly string name;
 
         public ServiceProvider(string name)
         {
-            Name = name;
+            this.name = name;
             cert = CertificateIssuer.NewCertificate(name, key);
         }
-
-        public string Name { get; private set; }
 
         public JObject Login(long unixTime)
         {
@@ -81,7 +80,7 @@ namespace Stubs
             {
                 ["clientflow"] = clientflow,
                 ["timestamp"] = B64(unixTime.ToString()),
-                ["requestissuer"] = B64(Name),
+                ["requestissuer"] = B64(name),
                 ["sp_cert"] = Convert.ToBase64String(cert.GetEncoded())
             };
             if (extra != null)

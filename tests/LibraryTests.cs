@@ -26,7 +26,7 @@ public class LibraryTests
         return xml.OuterXml;
     }
 
-    private static string B64(string text)
+    public static string B64(string text)
     {
         return Convert.ToBase64String(Encoding.UTF8.GetBytes(text));
     }

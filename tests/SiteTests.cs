@@ -106,11 +106,6 @@ public class SiteTests
         return Regex.Match(Body(response), "<div id=\"result\">([^<]+)</div>").Groups[1].Value;
     }
 
-    private static string B64(string text)
-    {
-        return Convert.ToBase64String(Encoding.UTF8.GetBytes(text));
-    }
-
     private HttpResponseMessage SignRequest(string format, string signtext, string transformation = null)
     {
         JObject parameters = site.Sp.Sign(ServiceProvider.UnixNow(), Encoding.UTF8.GetBytes(signtext), format, transformation);
@@ -133,7 +128,7 @@ public class SiteTests
         string certificate = site.Issue("logon", "Logon Test");
         Post(client, "Login.aspx", "parameters", site.Sp.Login(ServiceProvider.UnixNow()).ToString());
         var response = Post(client, "Dologin.aspx", "certifikat", certificate, "password", "pw", "brugernavn", site.Prefix + "logon", "rememberme", "on");
-        Assert.Contains(">" + B64("Test SP") + "<", LibraryTests.Verified(Result(response)));
+        Assert.Contains(">" + LibraryTests.B64("Test SP") + "<", LibraryTests.Verified(Result(response)));
 
         string login = Body(Post(client, "Login.aspx", "parameters", site.Sp.Login(ServiceProvider.UnixNow()).ToString()));
         Assert.Contains("name=\"brugernavn\" value=\"" + site.Prefix + "logon\"", login);
@@ -180,7 +175,7 @@ public class SiteTests
         string certificate = site.Issue("signer", "Signer Test");
         SignRequest("text", "Jeg skylder dig 100 kr");
         var response = Post(client, "DoSign.aspx", "certifikat", certificate, "password", "pw");
-        Assert.Contains(">" + B64("Jeg skylder dig 100 kr") + "<", LibraryTests.Verified(Result(response)));
+        Assert.Contains(">" + LibraryTests.B64("Jeg skylder dig 100 kr") + "<", LibraryTests.Verified(Result(response)));
     }
 
     [Fact]
