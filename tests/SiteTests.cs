@@ -43,7 +43,6 @@ public class Site : IDisposable
 
     public string Issue(string user, string commonName)
     {
-        Directory.CreateDirectory(KeyPath);
         CertificateIssuer.Issue(KeyPath, Prefix + user, commonName, "pw");
         return Prefix + user + "_" + commonName;
     }
