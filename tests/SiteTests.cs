@@ -142,6 +142,7 @@ public class SiteTests
         for (int i = 1; i < 5; i++)
             Assert.EndsWith("Login.aspx?error=true", Location(Post(client, "Dologin.aspx", "certifikat", certificate, "password", "wrong")));
         Assert.EndsWith("Error.aspx?error=LSSLCK001", Location(Post(client, "Dologin.aspx", "certifikat", certificate, "password", "wrong")));
+        Assert.EndsWith("Error.aspx?error=LSSLCK001", Location(Post(client, "Dologin.aspx", "certifikat", certificate, "password", "pw")));
 
         Assert.EndsWith("Error.aspx?error=LSSERR001", Location(Post(NewClient(), "Dologin.aspx", "certifikat", certificate, "password", "pw")));
     }
@@ -153,7 +154,7 @@ public class SiteTests
         Assert.Matches("<textarea[^>]*id=\"SigntextBox\"[^>]*>\\s*Jeg skylder dig 100 kr</textarea>", text);
         Assert.Contains("display: block; font-family: Verdana;", text);
 
-        Assert.Contains("<div class=\"signTextBox\"><p>Hej <i>verden</i></p></div>", Body(SignRequest("html", "<p>Hej <i>verden</i></p>")));
+        Assert.Contains("<div class=\"signTextBox\"><p>Hej <i>verden</i></p></div>", Body(SignRequest("html", "<p>Hej <i>verden</i></p><script>var total = 1;</script>")));
 
         string xslt = "<xsl:stylesheet version=\"1.0\" xmlns:xsl=\"http://www.w3.org/1999/XSL/Transform\"><xsl:output method=\"html\"/>"
             + "<xsl:template match=\"/\"><b><xsl:value-of select=\"/ordre/vare\"/></b></xsl:template></xsl:stylesheet>";
@@ -166,6 +167,15 @@ public class SiteTests
         Assert.Contains("font-family: Courier;", Body(Post(client, "Sign.aspx", "parameters", site.Sp.Seal(monospace).ToString())));
 
         Assert.EndsWith("SignPdf.aspx", Location(SignRequest("pdf", "%PDF-1.4")));
+
+        var plain = site.Sp.Sign(ServiceProvider.UnixNow(), Encoding.UTF8.GetBytes("Uden format"), "text", null);
+        plain.Remove("signtext_format");
+        Assert.Matches("id=\"SigntextBox\"[^>]*>\\s*Uden format</textarea>", Body(Post(client, "Sign.aspx", "parameters", site.Sp.Seal(plain).ToString())));
+
+        var byUri = site.Sp.Sign(ServiceProvider.UnixNow(), new byte[0], "text", null);
+        byUri.Remove("signtext");
+        byUri["signtext_uri"] = "http://127.0.0.1/signtext.txt";
+        Assert.EndsWith("Error.aspx?error=APP007", Location(Post(client, "Sign.aspx", "parameters", site.Sp.Seal(byUri).ToString())));
     }
 
     [Fact]
@@ -175,6 +185,12 @@ public class SiteTests
         SignRequest("text", "Jeg skylder dig 100 kr");
         var response = Post(client, "DoSign.aspx", "certifikat", certificate, "password", "pw");
         Assert.Contains(">" + LibraryTests.B64("Jeg skylder dig 100 kr") + "<", LibraryTests.Verified(Result(response)));
+
+        SignRequest("text", "Jeg skylder dig 100 kr");
+        for (int i = 1; i < 5; i++)
+            Assert.EndsWith("Sign.aspx?error=true", Location(Post(client, "DoSign.aspx", "certifikat", certificate, "password", "wrong")));
+        Assert.EndsWith("Error.aspx?error=LSSLCK001", Location(Post(client, "DoSign.aspx", "certifikat", certificate, "password", "wrong")));
+        Assert.EndsWith("Error.aspx?error=LSSLCK001", Location(Post(client, "DoSign.aspx", "certifikat", certificate, "password", "pw")));
     }
 
     [Fact]
@@ -202,6 +218,7 @@ public class SiteTests
         Assert.Contains("<option value=\"" + second + "\">Second Test</option>", several);
 
         Assert.Equal("<option value=\"\" style=\"color:red\">&lt;Ingen certifikater matcher brugernavnet&gt;</option>", Get("GetUsers.aspx?user=" + site.Prefix + "none"));
+        Assert.StartsWith("<option value=\"\"", Get("GetUsers.aspx?user=" + site.Prefix + "o*"));
     }
 
     [Fact]

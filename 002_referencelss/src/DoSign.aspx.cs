@@ -60,14 +60,13 @@ namespace reference_lss
 
                 int tries = int.Parse(errorcounter);
                 tries++;
+                Session[user + "errorcount"] = tries.ToString(System.Globalization.CultureInfo.InvariantCulture);
                 if (tries >= 5)
                 {
                     //Error for låst og benyt NemID
                     Response.Redirect("Error.aspx?error=LSSLCK001");
                     return;
                 }
-
-                Session[user + "errorcount"] = tries.ToString(System.Globalization.CultureInfo.InvariantCulture);
 
 
             }
@@ -108,6 +107,14 @@ namespace reference_lss
                 return "";
             }
 
+            string errorcounter = (string)Session[user + "errorcount"];
+            if (!string.IsNullOrEmpty(errorcounter) && int.Parse(errorcounter) >= 5)
+            {
+                //Error for låst og benyt NemID
+                Response.Redirect("Error.aspx?error=LSSLCK001");
+                return "";
+            }
+
             System.IO.FileStream fs = File.OpenRead(privateKeyFilename);
 
 
@@ -124,6 +131,7 @@ namespace reference_lss
 
                 p12 = null;
             }
+            fs.Close();
 
 
             if (p12 == null)

@@ -64,14 +64,13 @@ namespace reference_lss
 
                 int tries = int.Parse(errorcounter);
                 tries++;
+                Session[user + "errorcount"] = tries.ToString(System.Globalization.CultureInfo.InvariantCulture);
                 if (tries >= 5)
                 {
                     //Error for låst og benyt NemID
                     Response.Redirect("Error.aspx?error=LSSLCK001");
                     return;
                 }
-
-                Session[user + "errorcount"] = tries.ToString(System.Globalization.CultureInfo.InvariantCulture);
 
 
             }
@@ -120,6 +119,14 @@ namespace reference_lss
 
             }
 
+            string errorcounter = (string)Session[user + "errorcount"];
+            if (!string.IsNullOrEmpty(errorcounter) && int.Parse(errorcounter) >= 5)
+            {
+                //Error for låst og benyt NemID
+                Response.Redirect("Error.aspx?error=LSSLCK001");
+                return "";
+            }
+
             System.IO.FileStream fs = System.IO.File.OpenRead(privateKeyFilename);
 
             Pkcs12CorrectFormat p12;
@@ -133,6 +140,7 @@ namespace reference_lss
             {
                 p12 = null;
             }
+            fs.Close();
 
 
             if (p12 == null)

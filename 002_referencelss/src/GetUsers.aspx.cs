@@ -28,7 +28,7 @@ namespace reference_lss
             List<string> result = new List<string>();
             DirectoryInfo dir = new DirectoryInfo(keyPath);
 
-            FileInfo[] matchingFiles = dir.GetFiles(userName + "_*");
+            FileInfo[] matchingFiles = dir.GetFiles(userName + "_*").Where(file => file.Name.StartsWith(userName + "_", StringComparison.Ordinal)).ToArray();
 
             foreach (FileInfo fileInfo in matchingFiles)
             {

@@ -12,6 +12,12 @@ namespace reference_lss
     {
         protected void Page_Load(object sender, EventArgs e)
         {
+            if (Session["base64Signtext"] == null)
+            {
+                //Error no session timeout
+                Response.Redirect("Error.aspx?error=LSSERR001");
+                return;
+            }
             Response.ContentType = "application/pdf";
             Response.BinaryWrite(Convert.FromBase64String((String)Session["base64Signtext"]));
         }

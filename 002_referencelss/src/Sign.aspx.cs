@@ -9,6 +9,7 @@ using System.Xml.XPath;
 using System.Xml.Xsl;
 using System.IO;
 using System.Web.UI.WebControls;
+using Ganss.Xss;
 
 
 namespace reference_lss
@@ -44,7 +45,7 @@ namespace reference_lss
 
             SetMonospace(parameterValidator);
 
-            format = parameterValidator.GetParameter("signtext_format");
+            format = parameterValidator.GetParameter("signtext_format") ?? format;
             SetSigntextTransformation(parameterValidator);
 
             Signtext = (String)Session["signtext"];
@@ -122,6 +123,11 @@ namespace reference_lss
             if (!parameterValidator.ValidateSignature())
             {
                 Response.Redirect("Error.aspx?error=LSSSRV001");
+                return true;
+            }
+            if (parameterValidator.GetParameter("signtext") == null)
+            {
+                Response.Redirect("Error.aspx?error=APP007");
                 return true;
             }
             return false;
@@ -212,10 +218,10 @@ namespace reference_lss
                 case "text":
                     return "";
                 case "html":
-                    return "<div class=\"signTextBox\">" + Signtext + "</div>";
+                    return "<div class=\"signTextBox\">" + new HtmlSanitizer().Sanitize(Signtext) + "</div>";
                 case "xml":
                     string signtextAsHTML = TransformXmlWithXslText(Signtext, transform);
-                    return "<div class=\"signTextBox\">" + signtextAsHTML + "</div>";
+                    return "<div class=\"signTextBox\">" + new HtmlSanitizer().Sanitize(signtextAsHTML) + "</div>";
                 case "pdf":
                     return "";
                 default:
