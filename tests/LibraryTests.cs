@@ -63,7 +63,13 @@ public class LibraryTests
     public void Pkcs12CarriesTheCertificateWithItsKeyAndRejectsBadStores()
     {
         var fromStream = new Pkcs12CorrectFormat(File.OpenRead(P12File), "pw");
-        var fromBouncy = new Pkcs12CorrectFormat(fromStream.BouncyCert, fromStream.BouncyKey);
+        // Seed 32 gives a key whose D has a leading zero byte once padded, which Mono's CopyWithPrivateKey refused.
+        var random = Org.BouncyCastle.Security.SecureRandom.GetInstance("SHA256PRNG", false);
+        random.SetSeed(32);
+        var generator = new Org.BouncyCastle.Crypto.Generators.RsaKeyPairGenerator();
+        generator.Init(new Org.BouncyCastle.Crypto.KeyGenerationParameters(random, 1024));
+        var key = generator.GenerateKeyPair();
+        var fromBouncy = new Pkcs12CorrectFormat(CertificateIssuer.NewCertificate("Padded Test", key), key.Private);
         foreach (var p12 in new[] { fromStream, fromBouncy })
         {
             Assert.True(p12.Pkcs12.HasPrivateKey);

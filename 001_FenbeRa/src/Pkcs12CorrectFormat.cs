@@ -5,6 +5,7 @@ using System.Security.Cryptography.X509Certificates;
 using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Crypto.Parameters;
 using Org.BouncyCastle.Pkcs;
+using Org.BouncyCastle.Security;
 using X509Certificate = Org.BouncyCastle.X509.X509Certificate;
 
 namespace FenbeRa
@@ -106,8 +107,13 @@ namespace FenbeRa
             var rsaKey = new RSACryptoServiceProvider(cspParams);
             rsaKey.ImportParameters(rsaParams);
 
-            /* Assign key to cert */
-            storeCert = storeCert.CopyWithPrivateKey(rsaKey);
+            /* Assign key to cert: CopyWithPrivateKey re-encodes the key from its zero-padded parts,
+             * which Mono refuses for some keys, so the pair is loaded from a PKCS#12 blob instead */
+            var keyStore = new Pkcs12StoreBuilder().Build();
+            keyStore.SetKeyEntry(storeCert.Thumbprint, new AsymmetricKeyEntry(DotNetUtilities.GetRsaKeyPair(rsaKey).Private), new[] { new X509CertificateEntry(BouncyCert) });
+            var keyStream = new MemoryStream();
+            keyStore.Save(keyStream, new char[0], new SecureRandom());
+            storeCert = new X509Certificate2(keyStream.ToArray(), "", X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.Exportable);
 
             /* Assign local variable */
             Pkcs12 = storeCert;
