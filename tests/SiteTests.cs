@@ -23,10 +23,10 @@ public class Site : IDisposable
     public Site()
     {
         string root = AppDomain.CurrentDomain.BaseDirectory;
-        while (!Directory.Exists(Path.Combine(root, "002_referencelss")))
+        while (!Directory.Exists(Path.Combine(root, "reference_lss")))
             root = Path.GetDirectoryName(root);
-        KeyPath = Path.Combine(root, "002_referencelss", "src", "keys");
-        host = Process.Start(new ProcessStartInfo("bash", "002_referencelss/start.sh") { WorkingDirectory = root, UseShellExecute = false });
+        KeyPath = Path.Combine(root, "reference_lss", "src", "keys");
+        host = Process.Start(new ProcessStartInfo("bash", "reference_lss/start.sh") { WorkingDirectory = root, UseShellExecute = false });
         for (int i = 0; i < 180; i++)
         {
             try
