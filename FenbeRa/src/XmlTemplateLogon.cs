@@ -9,8 +9,8 @@ namespace FenbeRa
     public class XmlTemplateLogon
     {
         // To be replaced tags
-        private const string SignatureMehTag = "----signaturemethod----";
-        private const string DigestMehTag = "----digestmethod----";
+        private const string SignatureMethodTag = "----signaturemethod----";
+        private const string DigestMethodTag = "----digestmethod----";
         private const string ChallengeTag = "----challenge----";
         private const string LogontoTag = "----logonto----";
         private const string SigntextTag = "----signtext----";
@@ -55,11 +55,11 @@ namespace FenbeRa
             var signingText = "Dalmelin Logon " + DateTime.Now; 
             // It is base64-encoded from UTF-8 to match the encoding of the signtext value in the
             // signing template.
-            var singtextB64 = Convert.ToBase64String(new UTF8Encoding().GetBytes(signingText));
-            template = template.Replace(SigntextTag, singtextB64);
+            var signtextB64 = Convert.ToBase64String(new UTF8Encoding().GetBytes(signingText));
+            template = template.Replace(SigntextTag, signtextB64);
 
-            template = template.Replace(SignatureMehTag, algostrat.GetSignatureMethodAlgorithm());
-            template = template.Replace(DigestMehTag, algostrat.GetDigestMethodAlgorithm());
+            template = template.Replace(SignatureMethodTag, algostrat.GetSignatureMethodAlgorithm());
+            template = template.Replace(DigestMethodTag, algostrat.GetDigestMethodAlgorithm());
             return template;
         }
     }

@@ -11,8 +11,8 @@ namespace FenbeRa
         // To be replaced tags
         private const string ChallengeTag = "----challenge----";
         private const string LogontoTag = "----logonto----";
-        private const string SignatureMehTag = "----signaturemethod----";
-        private const string DigestMehTag = "----digestmethod----";
+        private const string SignatureMethodTag = "----signaturemethod----";
+        private const string DigestMethodTag = "----digestmethod----";
         private const string SigntextTag = "----signtext----";
 
         private readonly string xmlTemplateBase64;
@@ -65,8 +65,8 @@ namespace FenbeRa
             template = template.Replace(SigntextTag, signedTextBase64);
             // The method tags are replaced only if the template contains them. If it does not, the
             // replacement does nothing.
-            template = template.Replace(SignatureMehTag, algostrat.GetSignatureMethodAlgorithm());
-            template = template.Replace(DigestMehTag, algostrat.GetDigestMethodAlgorithm());
+            template = template.Replace(SignatureMethodTag, algostrat.GetSignatureMethodAlgorithm());
+            template = template.Replace(DigestMethodTag, algostrat.GetDigestMethodAlgorithm());
             return template;
         }
     }

@@ -82,11 +82,11 @@ namespace reference_lss
         protected void SetUserCookie(String username)
         {
             HttpCookie myCookie = new HttpCookie("LSS-username");
-            Encoding ascii = Encoding.UTF8;
+            Encoding utf8 = Encoding.UTF8;
 
 
-            byte[] utfBytes = ascii.GetBytes(username);
-            string msg = ascii.GetString(utfBytes);
+            byte[] utfBytes = utf8.GetBytes(username);
+            string msg = utf8.GetString(utfBytes);
 
             myCookie.Values.Add("username", msg);
             myCookie.Expires = DateTime.Now.AddYears(30);
