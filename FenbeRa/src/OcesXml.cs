@@ -83,8 +83,7 @@ namespace FenbeRa
 
             // The XML is encoded as UTF-8 before base64, so the receiver must decode it with the
             // same encoding.
-            byte[] tmp = new UTF8Encoding().GetBytes(XMLDoc.OuterXml);
-            return Convert.ToBase64String(tmp);
+            return Convert.ToBase64String(new UTF8Encoding().GetBytes(XMLDoc.OuterXml));
         }
 
         #region XML-handling Functions
@@ -112,8 +111,7 @@ namespace FenbeRa
             // This must run before SignedInfo is canonicalized, because the DigestValue inside
             // SignedInfo is part of the signed bytes.
             ComputeObjectDigests();
-            var tmp = XMLDoc.SelectSingleNode(@"//ds:SignedInfo", Nsmgr);
-            return XmlNodeTransforms.GetDsigC14NTransform(tmp);
+            return XmlNodeTransforms.GetDsigC14NTransform(XMLDoc.SelectSingleNode(@"//ds:SignedInfo", Nsmgr));
         }
 
         /// <summary>

@@ -17,7 +17,7 @@ namespace FenbeRa
             var modulusLength = privKey.Modulus.ToByteArrayUnsigned().Length;
             var halfModulusLength = modulusLength /2;
 
-            var privParams = new RSAParameters
+            return new RSAParameters
             {
                 Modulus = privKey.Modulus.ToByteArrayUnsigned(),
                 Exponent = privKey.PublicExponent.ToByteArrayUnsigned(),
@@ -28,8 +28,6 @@ namespace FenbeRa
                 Q = ToFixedSizeZeroPrefixedArray(privKey.Q.ToByteArrayUnsigned(), halfModulusLength),
                 InverseQ = ToFixedSizeZeroPrefixedArray(privKey.QInv.ToByteArrayUnsigned(), halfModulusLength),
             };
-
-            return privParams;
         }
 
         /// <summary>
@@ -40,9 +38,7 @@ namespace FenbeRa
         {
             ValidateArguments(source, destinationSize);
 
-            var destinationArray = CopySourceToDestination(source, destinationSize);
-
-            return destinationArray;
+            return CopySourceToDestination(source, destinationSize);
         }
 
         private static byte[] CopySourceToDestination(byte[] source, int destinationSize)

@@ -14,9 +14,7 @@ namespace reference_lss
 
         protected string GetErrorMessage()
         {
-            string errCodeStr = Request["error"];
-
-            return errCodeStr;
+            return Request["error"];
         }
     }
 }

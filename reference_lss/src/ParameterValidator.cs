@@ -73,9 +73,7 @@ namespace reference_lss
 
             var mandatoryParameters = new List<string>() { "clientflow", "timestamp", "requestissuer", "sp_cert", "params_digest", "digest_signature" };
 
-            bool foundAll = mandatoryParameters.All(mandatoryParameter => this.Parameters.ContainsKey(mandatoryParameter));
-
-            return foundAll;
+            return mandatoryParameters.All(mandatoryParameter => this.Parameters.ContainsKey(mandatoryParameter));
         }
 
         public bool HasMandatorySignParameters()
@@ -83,8 +81,7 @@ namespace reference_lss
 
             var mandatoryParameters = new List<string>() { "clientflow", "timestamp", "requestissuer", "sp_cert", "params_digest", "digest_signature" };
 
-            bool foundAll = mandatoryParameters.All(mandatoryParameter => this.Parameters.ContainsKey(mandatoryParameter));
-            return foundAll;
+            return mandatoryParameters.All(mandatoryParameter => this.Parameters.ContainsKey(mandatoryParameter));
         }
         public bool IsTimeStampValid()
         {
@@ -104,9 +101,7 @@ namespace reference_lss
         protected byte[] CalculateDigest(byte[] data)
         {
 
-            SHA256 sha256 = SHA256.Create();
-            byte[] retVal = sha256.ComputeHash(data);
-            return retVal;
+            return SHA256.Create().ComputeHash(data);
 
         }
 
@@ -161,9 +156,7 @@ namespace reference_lss
             X509Certificate2 certificate = new X509Certificate2(Convert.FromBase64String(base64EncodedSpCert));
             RSACryptoServiceProvider rsa = (RSACryptoServiceProvider)certificate.PublicKey.Key;
 
-            bool isCorrectSignature = rsa.VerifyHash(unsignedRaw, CryptoConfig.MapNameToOID("SHA256"), rawSPSignature);
-
-            return isCorrectSignature;
+            return rsa.VerifyHash(unsignedRaw, CryptoConfig.MapNameToOID("SHA256"), rawSPSignature);
 
         }
         protected byte[] GetNormalizedParameters()
@@ -182,15 +175,13 @@ namespace reference_lss
                 }
             }
 
-            Encoding utf8=new UTF8Encoding();
-
-            return utf8.GetBytes(stringBuilder.ToString());
+            return new UTF8Encoding().GetBytes(stringBuilder.ToString());
         }
         private static long UnixTime()
         {
 
             DateTime startTime = new DateTime(1970, 1, 1, 0, 0, 0);
-            TimeSpan t = DateTime.UtcNow.ToUniversalTime() - startTime;
+            TimeSpan t = DateTime.UtcNow - startTime;
 
             return (long)(t.TotalSeconds);
         }
